@@ -272,7 +272,7 @@ namespace NexiEftWrapper
 
         public void SetDebugPath(string Path)
         {
-            IAE17_SetDebugPath(System.Text.Encoding.UTF8.GetBytes(Path));
+            IAE17_SetDebugPath(System.Text.Encoding.UTF8.GetBytes(Path + "\0"));
         }
 
         public string GetVersion()
