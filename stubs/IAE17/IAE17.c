@@ -79,15 +79,15 @@ typedef struct {
 
 static void trace(const char *command, int rc, const TPOSData *pos)
 {
-    if (!debug_on)
+    if (!debug_on || !debug_path[0])
         return;
     char name[1100];
-    snprintf(name, sizeof name, "%s/IAE17.log", debug_path[0] ? debug_path : ".");
+    snprintf(name, sizeof name, "%s/IAE17.log", debug_path);
     FILE *f = fopen(name, "a");
     if (f == NULL)
         return;
-    fprintf(f, "%s rc=%d result=%s stan=%s\n", command, rc, pos ? pos->TransactionResult : "",
-            pos ? pos->STAN : "");
+    fprintf(f, "%s rc=%d result=%s stan=%s timeout=%d\n", command, rc, pos ? pos->TransactionResult : "",
+            pos ? pos->STAN : "", timeout_seconds);
     fclose(f);
 }
 

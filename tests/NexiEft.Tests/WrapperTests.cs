@@ -47,7 +47,7 @@ namespace NexiEft.Tests
                 wrapper.Debug(false);
             }
             Assert.Equal(culture, Thread.CurrentThread.CurrentUICulture);
-            Assert.Contains("Status rc=0", File.ReadAllText(Path.Combine(path, "IAE17.log")));
+            Assert.Contains("Status rc=0 result=00 stan= timeout=30", File.ReadAllText(Path.Combine(path, "IAE17.log")));
         }
 
         [Fact]
