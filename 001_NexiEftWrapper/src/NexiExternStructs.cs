@@ -100,14 +100,15 @@ namespace NexiEftWrapper
         #endregion
 
         /// <summary>
-        /// Checks only a relative path, so the result depends on the current working directory, not
-        /// on where the loader searches.
+        /// Checks the library's own folder, where the loader looks for the driver first, whatever the
+        /// current working directory.
         /// </summary>
         public static bool DllExist()
         {
             bool ret = false;
 
-            if (System.IO.File.Exists(DllName))
+            if (System.IO.File.Exists(System.IO.Path.Combine(
+                System.IO.Path.GetDirectoryName(typeof(NexiExternMethods).Assembly.Location), DllName)))
             {
                 ret = true;
             }
