@@ -1,7 +1,7 @@
 // Stands in for the point-of-sale host's side, which the plugin's example and tests share: a log
 // that writes lines, a view manager that writes what it shows and answers a chooser with a given
-// index, an operation service whose printers write each printed document's markup, an order with
-// payment items, and the payment types of the registered payment systems.
+// index, an operation service whose printers write each printed document's markup (or throw while
+// offline), an order with payment items, and the payment types of the registered payment systems.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -61,6 +61,7 @@ namespace Resto.Front.Api.Host
     {
         public Guid Id { get; } = Guid.NewGuid();
         public string Name { get; set; }
+        public bool Offline { get; set; }
     }
 
     public sealed class HostOperationService : IOperationService, IHostTerminalSettings
@@ -113,6 +114,8 @@ namespace Resto.Front.Api.Host
 
         public bool Print(IPrinterQueueRef printer, Document document, bool waitForResult)
         {
+            if (((Printer)printer).Offline)
+                throw new InvalidOperationException($"The {((Printer)printer).Name} is offline.");
             writer.WriteLine($"(printed on the {((Printer)printer).Name})");
             writer.WriteLine(document.Markup);
             return true;

@@ -102,6 +102,18 @@ namespace NexiEft.Tests
         }
 
         [Fact]
+        public void PrinterOfflineLeavesTheApprovedPaymentAndItsVoidStanding()
+        {
+            operations.ReceiptPrinter.Offline = true;
+            var transactionId = Pay(9m);
+            Assert.NotNull(NewTransactionContext().GetOrder(order.Id, transactionId).STAN);
+
+            Return(9m, transactionId);
+            Assert.Null(NewTransactionContext().GetOrder(order.Id, transactionId).STAN);
+            Assert.DoesNotContain($"(popup) {Language.Warning}", Output);
+        }
+
+        [Fact]
         public void RefusedPaymentFailsWithTheLocalizedMessage()
         {
             var ex = Assert.Throws<PaymentActionFailedException>(() => Pay(0m));

@@ -246,8 +246,18 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.PaymentProcessor
 
                 return;
             }
-            IEnumerable<XElement> docs = PrintReport.PrintOperation(posData);
-            PrintReport.PrintLocalDocument(os, docs);
+            // A ticket that cannot be printed (printer offline) is only logged too, so an approved
+            // operation on the terminal still stands and is stored or dropped.
+            try
+            {
+                IEnumerable<XElement> docs = PrintReport.PrintOperation(posData);
+                PrintReport.PrintLocalDocument(os, docs);
+            }
+            catch (Exception ex)
+            {
+                PluginContext.Log.Error("NexiEftPaymentProcessor.PrintData (" + className + ") :: Printing failed.");
+                PluginContext.Log.Error(ex);
+            }
         }
 
         #region PaySilently

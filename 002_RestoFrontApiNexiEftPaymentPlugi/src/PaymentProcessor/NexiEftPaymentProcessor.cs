@@ -465,8 +465,18 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.PaymentProcessor
                 return;
             }
 
-            var schema = PrintReport.PrintOperation(posData);
-            PrintReport.PrintLocalDocument(os, schema);
+            // A ticket that cannot be printed (printer offline) is only logged too, so an approved
+            // operation on the terminal still stands and is stored or dropped.
+            try
+            {
+                var schema = PrintReport.PrintOperation(posData);
+                PrintReport.PrintLocalDocument(os, schema);
+            }
+            catch (Exception ex)
+            {
+                PluginContext.Log.Error($"NexiEftPaymentProcessor.PrintData ({className}) :: Printing failed.");
+                PluginContext.Log.Error(ex);
+            }
         }
 
         public void PaySilently(decimal sum, IOrder order, IPaymentItem paymentItem, Guid transactionId, IPointOfSale pointOfSale,
