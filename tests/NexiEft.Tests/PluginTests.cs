@@ -137,7 +137,8 @@ namespace NexiEft.Tests
             context.CustomData = new PaymentAdditionalData { SilentPay = true };
             Assert.True(processor.CanPaySilently(3m, order.Id, NexiEftPaymentPlugin.paymentType.Id, context));
 
-            order.ResultSum = 3m;
+            // The order is split across payments: this one pays 3 of its 10.
+            order.ResultSum = 10m;
             var transactionId = Guid.NewGuid();
             processor.PaySilently(3m, order, Item(3m), transactionId, null, null, null, context);
             Assert.Contains("<f0>AMOUNT EUR          3.00</f0>", Output);

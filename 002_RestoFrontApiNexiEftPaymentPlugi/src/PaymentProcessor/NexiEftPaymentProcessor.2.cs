@@ -274,11 +274,11 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.PaymentProcessor
                 var wp = new Wrapper(PluginHelpers.Config.TerminalIpAddress, PluginHelpers.Config.TerminalPort,
                     PluginContext.Operations.GetHostTerminalSettings().Culture, PluginHelpers.CurrentPath, PluginHelpers.Config.TerminalTimeout, PluginHelpers.Config.TerminalDebug);
 
-                // Unlike Pay and ReturnPayment, no ECRId is set here.
                 var tecr = new TECRData
                 {
-                    Amount = NexiEftExtension.StringToNexiAmount(order.ResultSum),
+                    Amount = NexiEftExtension.StringToNexiAmount(paymentItem.Sum),
                     TerminalId = PluginHelpers.Config.TerminalId,
+                    ECRId = PluginHelpers.Config.TerminalEcrId,
                     PaymentType = "0",
                     Ticket2Ecr = PluginHelpers.Config.TerminalPrinter,
                     ExtendedPaymentType = "0",

@@ -498,8 +498,9 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.PaymentProcessor
 
                     var ecrData = new TECRData
                     {
-                        Amount = order.ResultSum.StringToNexiAmount(),
+                        Amount = paymentItem.Sum.StringToNexiAmount(),
                         TerminalId = PluginHelpers.Config.TerminalId,
+                        ECRId = PluginHelpers.Config.TerminalEcrId,
                         PaymentType = "0",
                         Ticket2Ecr = PluginHelpers.Config.TerminalPrinter,
                         ExtendedPaymentType = "0",
