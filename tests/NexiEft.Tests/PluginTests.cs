@@ -174,6 +174,10 @@ namespace NexiEft.Tests
         {
             Return(7.5m, Guid.NewGuid());
             Assert.Contains($"(popup) {Language.Warning}: {string.Format(Language.OperationCannotBePerformedOnAPinpadReturnTheAmount0InAnotherWay, 7.5m)}", Output);
+
+            processor.ReturnPayment(2.5m, null, NexiEftPaymentPlugin.paymentType.Id, Guid.NewGuid(), null, null, null,
+                viewManager, new PaymentDataContext());
+            Assert.Contains($"(popup) {Language.Warning}: {string.Format(Language.OperationCannotBePerformedOnAPinpadReturnTheAmount0InAnotherWay, 2.5m)}", Output);
         }
 
         [Fact]

@@ -384,9 +384,9 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.PaymentProcessor
                 PluginContext.Log.Error("ReturnPayment ::NexiWrapperException exception.");
                 PluginContext.Log.Error(ex);
 
-                // ReturnPayment never lets a failure propagate. Each caught case except the last
-                // shows the cashier a popup asking to return the sum another way, and the method
-                // then returns normally.
+                // ReturnPayment never lets a failure propagate. Each caught case shows the cashier
+                // a popup asking to return the sum another way, and the method then returns
+                // normally.
                 viewManager.ShowOkPopup(Resources.Language.Warning, string.Format(
                     Resources.Language.OperationCannotBePerformedOnAPinpadReturnTheAmount0InAnotherWay, sum));
             }
@@ -406,10 +406,11 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.PaymentProcessor
             }
             catch (Exception ex)
             {
-                // This also catches a null orderId and a missing stored transaction, and it only
-                // logs, with no popup for the cashier.
+                // This also catches a null orderId failing on .Value.
                 PluginContext.Log.Error("ReturnPayment :: Operation failed.");
                 PluginContext.Log.Error(ex);
+                viewManager.ShowOkPopup(Resources.Language.Warning, string.Format(
+                    Resources.Language.OperationCannotBePerformedOnAPinpadReturnTheAmount0InAnotherWay, sum));
             }
             PluginContext.Log.Error("ReturnPayment :: Operation Completed.");
         }

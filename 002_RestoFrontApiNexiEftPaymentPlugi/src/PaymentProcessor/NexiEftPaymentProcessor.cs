@@ -638,11 +638,13 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.PaymentProcessor
             }
             catch (Exception ex)
             {
-                // Unlike the other catches, this one shows the cashier no popup. An error such as
-                // a null orderId failing on .Value ends up here and is only logged.
+                // An error such as a null orderId failing on .Value ends up here, and the cashier
+                // is warned like in the other catches.
                 LogResponse(posData, false);
                 PluginContext.Log.Error("ReturnPayment :: Operation failed.");
                 PluginContext.Log.Error(ex);
+                viewManager.ShowOkPopup(Language.Warning,
+                    String.Format(Language.OperationCannotBePerformedOnAPinpadReturnTheAmount0InAnotherWay, sum));
             }
 
             PluginContext.Log.Error("ReturnPayment :: Operation Completed.");
