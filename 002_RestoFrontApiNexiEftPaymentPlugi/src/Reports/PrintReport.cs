@@ -111,8 +111,10 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.Reports
             // the steps below surface there.
             var ed = tPOSData.Ticket;
             // For each 0x7F marker, one character is removed at the first double space at or after
-            // that marker's position in the unmodified ticket.
+            // that marker's position in the unmodified ticket. The markers are taken from the last,
+            // so that no removal moves the positions still to come.
             var allIndexesOf = ed.AllIndexesOf("\x7F").ToList();
+            allIndexesOf.Reverse();
             if (allIndexesOf.Count() > 0)
             {
                 foreach (int i in allIndexesOf)
