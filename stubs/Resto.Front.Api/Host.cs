@@ -114,9 +114,10 @@ namespace Resto.Front.Api.Host
 
         public bool Print(IPrinterQueueRef printer, Document document, bool waitForResult)
         {
-            if (((Printer)printer).Offline)
-                throw new InvalidOperationException($"The {((Printer)printer).Name} is offline.");
-            writer.WriteLine($"(printed on the {((Printer)printer).Name})");
+            var queue = (Printer)printer;
+            if (queue.Offline)
+                throw new InvalidOperationException($"The {queue.Name} is offline.");
+            writer.WriteLine($"(printed on the {queue.Name})");
             writer.WriteLine(document.Markup);
             return true;
         }
