@@ -234,15 +234,15 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.PaymentProcessor
         }
 
         /// <summary>
-        /// className feeds only the log message. Every caller passes it explicitly, so
+        /// callerName feeds only the log message. Every caller passes it explicitly, so
         /// CallerMemberName never supplies it.
         /// </summary>
-        private void PrintData(TPOSData posData, IOperationService os, [CallerMemberName] string className = "")
+        private void PrintData(TPOSData posData, IOperationService os, [CallerMemberName] string callerName = "")
         {
             // Without a ticket nothing is printed, and an error is logged instead of thrown.
             if (string.IsNullOrEmpty(posData.Ticket))
             {
-                PluginContext.Log.Error("NexiEftPaymentProcessor.PrintData (" + className + ") :: Ticket data is null.");
+                PluginContext.Log.Error("NexiEftPaymentProcessor.PrintData (" + callerName + ") :: Ticket data is null.");
 
                 return;
             }
@@ -255,7 +255,7 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.PaymentProcessor
             }
             catch (Exception ex)
             {
-                PluginContext.Log.Error("NexiEftPaymentProcessor.PrintData (" + className + ") :: Printing failed.");
+                PluginContext.Log.Error("NexiEftPaymentProcessor.PrintData (" + callerName + ") :: Printing failed.");
                 PluginContext.Log.Error(ex);
             }
         }

@@ -452,16 +452,16 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.PaymentProcessor
         }
 
         /// <summary>
-        /// CallerMemberName fills className with the calling method's name, so the log line shows
+        /// CallerMemberName fills callerName with the calling method's name, so the log line shows
         /// which operation had no ticket.
         /// </summary>
-        private void PrintData(TPOSData posData, IOperationService os, [System.Runtime.CompilerServices.CallerMemberName] string className = "")
+        private void PrintData(TPOSData posData, IOperationService os, [System.Runtime.CompilerServices.CallerMemberName] string callerName = "")
         {
             // A missing ticket is only logged. The operation's result is not changed and nothing
             // is thrown.
             if (string.IsNullOrEmpty(posData.Ticket))
             {
-                PluginContext.Log.Error($"NexiEftPaymentProcessor.PrintData ({className}) :: Ticket data is null.");
+                PluginContext.Log.Error($"NexiEftPaymentProcessor.PrintData ({callerName}) :: Ticket data is null.");
                 return;
             }
 
@@ -474,7 +474,7 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.PaymentProcessor
             }
             catch (Exception ex)
             {
-                PluginContext.Log.Error($"NexiEftPaymentProcessor.PrintData ({className}) :: Printing failed.");
+                PluginContext.Log.Error($"NexiEftPaymentProcessor.PrintData ({callerName}) :: Printing failed.");
                 PluginContext.Log.Error(ex);
             }
         }
