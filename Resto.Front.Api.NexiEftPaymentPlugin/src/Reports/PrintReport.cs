@@ -109,33 +109,33 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.Reports
             // This method is an iterator, so nothing here runs until the sequence is enumerated.
             // That happens when the XElement in PrintLocalDocument is built, so exceptions from
             // the steps below surface there.
-            var ed = tPOSData.Ticket;
+            var ticket = tPOSData.Ticket;
             // For each 0x7F marker, one character is removed at the first double space at or after
             // that marker's position in the unmodified ticket. The markers are taken from the last,
             // so that no removal moves the positions still to come.
-            var allIndexesOf = ed.AllIndexesOf("\x7F").ToList();
-            allIndexesOf.Reverse();
-            if (allIndexesOf.Count() > 0)
+            var markerIndexes = ticket.AllIndexesOf("\x7F").ToList();
+            markerIndexes.Reverse();
+            if (markerIndexes.Count() > 0)
             {
-                foreach (int i in allIndexesOf)
+                foreach (int i in markerIndexes)
                 {
-                    var v = tPOSData.Ticket.IndexOf("  ", i);
-                    if (v > 0)
+                    var doubleSpace = tPOSData.Ticket.IndexOf("  ", i);
+                    if (doubleSpace > 0)
                     {
-                        ed = ed.Remove(v, 1);
+                        ticket = ticket.Remove(doubleSpace, 1);
                     }
                 }
                 PluginContext.Log.Debug($"PrintReport.PrintOperation :: Special character placed except space.");
             }
             // The ticket must contain this three-character sequence. Otherwise IndexOf returns -1
             // and Remove throws.
-            ed = ed.Remove(ed.IndexOf("}}\x1B"), 3);
-            PluginContext.Log.Debug(ed);
-            IEnumerable<string> ticketE = ed.ChunksUpto(24);
-            foreach (string text in ticketE)
+            ticket = ticket.Remove(ticket.IndexOf("}}\x1B"), 3);
+            PluginContext.Log.Debug(ticket);
+            IEnumerable<string> lines = ticket.ChunksUpto(24);
+            foreach (string text in lines)
             {
                 bool isSpecial = false;
-                string ticket = text;
+                string line = text;
 
                 // A piece starting with char 127 is an emphasised line. The marker is stripped and
                 // the text is printed in f1 instead of f0.
@@ -143,24 +143,24 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.Reports
                 {
 
                     isSpecial = true;
-                    ticket = text.Remove(0, 1);
+                    line = text.Remove(0, 1);
                 }
 
-                string testStr = ticket.Trim();
+                string trimmedLine = line.Trim();
 
                 // A blank or whitespace-only piece becomes an np element rather than an empty text
                 // line.
-                if (string.IsNullOrEmpty(testStr))
+                if (string.IsNullOrEmpty(trimmedLine))
                 {
                     yield return new XElement("np");
                 }
                 else
                 {
-                    yield return new XElement("center", new XElement(isSpecial ? "f1" : "f0", testStr));
+                    yield return new XElement("center", new XElement(isSpecial ? "f1" : "f0", trimmedLine));
 
                     // The match ignores case. The acquirer name is printed on the line directly
                     // beneath.
-                    if (testStr.ToUpper().Contains("A.I.I.C."))
+                    if (trimmedLine.ToUpper().Contains("A.I.I.C."))
                     {
                         yield return new XElement("center", new XElement("f0", new XElement("pair",
                                                                   new XAttribute("left", "Acquirer name :"),
@@ -168,7 +168,7 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.Reports
                     }
                 }
             }
-            PluginContext.Log.Debug((object)ticketE);
+            PluginContext.Log.Debug(lines);
         }
 
         #endregion
