@@ -55,44 +55,42 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.PaymentProcessor
         public NexiEftPaymentProcessor()
         {
             _subscriptions = new List<IDisposable>();
-            {
-                // The menu button subscription lives in _subscriptions and is released by Dispose.
-                this._subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(PluginHelpers.PaymentSystemName, x => this.AddButtonToPluginsMenu(x.Item1, x.Item2)));
-            }
+            // The menu button subscription lives in _subscriptions and is released by Dispose.
+            this._subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu(PluginHelpers.PaymentSystemName, x => this.AddButtonToPluginsMenu(x.Item1, x.Item2)));
         }
 
         private void AddButtonToPluginsMenu(IViewManager vm, IReceiptPrinter printer)
         {
             // Index 0 is terminal balance and index 1 is closure, matching the switch below.
-            var resultPopUp = vm.ShowChooserPopup(PluginHelpers.PaymentSystemName,
-                new List<string>(new string[]
+            var chooserPopupResult = vm.ShowChooserPopup(PluginHelpers.PaymentSystemName,
+                new List<string>
                 {
                     Resources.Language.TotalBalance,
                     Resources.Language.DayClose
-                }), -1, ButtonWidth.Double);
-            var tecr = new TECRData()
+                }, -1, ButtonWidth.Double);
+            var ecrData = new TECRData()
             {
                 TerminalId = PluginHelpers.Config.TerminalId,
                 ECRId = PluginHelpers.Config.TerminalEcrId,
                 Ticket2Ecr = PluginHelpers.Config.TerminalPrinter
             };
-            PluginContext.Log.Debug(tecr);
+            PluginContext.Log.Debug(ecrData);
             // posData starts as a fresh object, so PrintData below always gets a non-null value.
             var posData = new TPOSData();
             try
             {
-                var wp = new Wrapper(PluginHelpers.Config.TerminalIpAddress, PluginHelpers.Config.TerminalPort, PluginContext.Operations.GetHostTerminalSettings().Culture, PluginHelpers.CurrentPath, PluginHelpers.Config.TerminalTimeout, PluginHelpers.Config.TerminalDebug);
+                var wrapper = new Wrapper(PluginHelpers.Config.TerminalIpAddress, PluginHelpers.Config.TerminalPort, PluginContext.Operations.GetHostTerminalSettings().Culture, PluginHelpers.CurrentPath, PluginHelpers.Config.TerminalTimeout, PluginHelpers.Config.TerminalDebug);
 
-                switch (resultPopUp)
+                switch (chooserPopupResult)
                 {
                     case 0:
                         PluginContext.Log.Debug("AddButtonToPluginsMenu :: TerminalBalance started");
-                        posData = wp.TerminalBalance(tecr);
+                        posData = wrapper.TerminalBalance(ecrData);
                         PluginContext.Log.Debug("AddButtonToPluginsMenu :: TerminalBalance finished");
                         break;
                     case 1:
                         PluginContext.Log.Debug("AddButtonToPluginsMenu :: Closure started");
-                        posData = wp.Closure(tecr);
+                        posData = wrapper.Closure(ecrData);
                         PluginContext.Log.Debug("AddButtonToPluginsMenu :: Closure finished");
                         break;
                     // Any choice other than the two listed returns without contacting the
@@ -125,9 +123,7 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.PaymentProcessor
                 return;
             foreach (IDisposable subscription in this._subscriptions)
             {
-                IDisposable disposable = subscription;
-                if (disposable != null)
-                    disposable.Dispose();
+                subscription?.Dispose();
             }
         }
 
@@ -144,10 +140,10 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.PaymentProcessor
         {
             PluginContext.Log.Info("Pay :: Operation started.");
 
-            var wp = new Wrapper(PluginHelpers.Config.TerminalIpAddress, PluginHelpers.Config.TerminalPort, PluginContext.Operations.GetHostTerminalSettings().Culture, PluginHelpers.CurrentPath, PluginHelpers.Config.TerminalTimeout, PluginHelpers.Config.TerminalDebug);
-            var tecr = new TECRData()
+            var wrapper = new Wrapper(PluginHelpers.Config.TerminalIpAddress, PluginHelpers.Config.TerminalPort, PluginContext.Operations.GetHostTerminalSettings().Culture, PluginHelpers.CurrentPath, PluginHelpers.Config.TerminalTimeout, PluginHelpers.Config.TerminalDebug);
+            var ecrData = new TECRData()
             {
-                Amount = NexiEftExtension.StringToNexiAmount(paymentItem.Sum),
+                Amount = paymentItem.Sum.StringToNexiAmount(),
                 TerminalId = PluginHelpers.Config.TerminalId,
                 ECRId = PluginHelpers.Config.TerminalEcrId,
                 PaymentType = "0",
@@ -155,44 +151,44 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.PaymentProcessor
                 ExtendedPaymentType = "0",
                 DatiAgg = "0",
             };
-            PluginContext.Log.Debug(tecr);
+            PluginContext.Log.Debug(ecrData);
 
             viewManager.ChangeProgressBarMessage(Resources.Language.PayOperationStartedOnPinpad);
 
             try
             {
                 PluginContext.Log.Info("Pay :: Pay pinpad operation started.");
-                var r = wp.PaymentExt(tecr);
+                var posData = wrapper.PaymentExt(ecrData);
                 PluginContext.Log.Info("Pay :: Pay pinpad operation recieved data.");
-                PluginContext.Log.Debug(r);
-                PluginContext.Log.Info("Pay :: Pay pinpad operation TransactionResult code : " + r.TransactionResult + ".");
+                PluginContext.Log.Debug(posData);
+                PluginContext.Log.Info("Pay :: Pay pinpad operation TransactionResult code : " + posData.TransactionResult + ".");
 
                 // "00" is the only result treated as success. Any other result prints the terminal
                 // ticket once and fails.
-                if (r.TransactionResult.Equals("00"))
+                if (posData.TransactionResult.Equals("00"))
                 {
                     viewManager.ChangeProgressBarMessage(Resources.Language.PrintCashierAndGuestDocument);
                     // On success the same ticket is printed twice, for the cashier and guest
                     // copies the progress messages announce.
-                    PrintData(r, operationService, "Pay");
+                    PrintData(posData, operationService, "Pay");
                     viewManager.ChangeProgressBarMessage(Resources.Language.PrintGuestDocument);
-                    PrintData(r, operationService, "Pay");
+                    PrintData(posData, operationService, "Pay");
                     // The transaction is stored only on result "00" and after printing.
                     // ReturnPayment needs this row to find the STAN to void.
-                    PluginHelpers.NexiTransactionContext.SaveOrUpdateOrder(order.Id, paymentItem, r, transactionId);
+                    PluginHelpers.NexiTransactionContext.SaveOrUpdateOrder(order.Id, paymentItem, posData, transactionId);
                 }
                 else
                 {
                     viewManager.ChangeProgressBarMessage(Resources.Language.PrintCashierDocument);
-                    PrintData(r, operationService, "Pay");
+                    PrintData(posData, operationService, "Pay");
                     // This exception is caught by the PaymentActionFailedException handler below,
                     // which replaces the message with a generic resource text, so the terminal's
                     // KO description reaches only the log.
-                    throw new PaymentActionFailedException(r.KODescription.Trim());
+                    throw new PaymentActionFailedException(posData.KODescription.Trim());
                 }
 
                 // This is reached only on success, because the failure branch throws.
-                context.SetInfoForReports(r.PAN, Helpers.Extensions.GetNameByAcquirerId(r.AcquirerId, r.CardType));
+                context.SetInfoForReports(posData.PAN, posData.AcquirerId.GetNameByAcquirerId(posData.CardType));
                 PluginContext.Log.Info("Pay :: Pay pinpad operation finished.");
             }
             catch (NexiWrapperException ex)
@@ -271,12 +267,12 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.PaymentProcessor
 
             try
             {
-                var wp = new Wrapper(PluginHelpers.Config.TerminalIpAddress, PluginHelpers.Config.TerminalPort,
+                var wrapper = new Wrapper(PluginHelpers.Config.TerminalIpAddress, PluginHelpers.Config.TerminalPort,
                     PluginContext.Operations.GetHostTerminalSettings().Culture, PluginHelpers.CurrentPath, PluginHelpers.Config.TerminalTimeout, PluginHelpers.Config.TerminalDebug);
 
-                var tecr = new TECRData
+                var ecrData = new TECRData
                 {
-                    Amount = NexiEftExtension.StringToNexiAmount(paymentItem.Sum),
+                    Amount = paymentItem.Sum.StringToNexiAmount(),
                     TerminalId = PluginHelpers.Config.TerminalId,
                     ECRId = PluginHelpers.Config.TerminalEcrId,
                     PaymentType = "0",
@@ -284,20 +280,20 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.PaymentProcessor
                     ExtendedPaymentType = "0",
                     DatiAgg = "0",
                 };
-                PluginContext.Log.Debug(tecr);
-                var r = wp.PaymentExt(tecr);
-                PluginContext.Log.Debug(r);
+                PluginContext.Log.Debug(ecrData);
+                var posData = wrapper.PaymentExt(ecrData);
+                PluginContext.Log.Debug(posData);
                 var os = PluginContext.Operations;
-                if (r.TransactionResult.Equals("00"))
+                if (posData.TransactionResult.Equals("00"))
                 {
-                    PrintData(r, os, "PaySilently");
-                    PrintData(r, os, "PaySilently");
-                    PluginHelpers.NexiTransactionContext.SaveOrUpdateOrder(order.Id, paymentItem, r, transactionId);
+                    PrintData(posData, os, "PaySilently");
+                    PrintData(posData, os, "PaySilently");
+                    PluginHelpers.NexiTransactionContext.SaveOrUpdateOrder(order.Id, paymentItem, posData, transactionId);
                 }
                 else
                 {
-                    PrintData(r, os, "PaySilently");
-                    throw new PaymentActionFailedException(r.KODescription.Trim());
+                    PrintData(posData, os, "PaySilently");
+                    throw new PaymentActionFailedException(posData.KODescription.Trim());
                 }
             }
             catch (NexiWrapperException ex)
@@ -337,37 +333,37 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.PaymentProcessor
             viewManager.ChangeProgressBarMessage(Resources.Language.ReturnPaymentStartedOnPinpad);
 
             var os = PluginContext.Operations;
-            var r = new TPOSData();
+            var posData = new TPOSData();
 
             try
             {
-                var wp = new Wrapper(PluginHelpers.Config.TerminalIpAddress, PluginHelpers.Config.TerminalPort, PluginContext.Operations.GetHostTerminalSettings().Culture, PluginHelpers.CurrentPath, PluginHelpers.Config.TerminalTimeout, PluginHelpers.Config.TerminalDebug);
+                var wrapper = new Wrapper(PluginHelpers.Config.TerminalIpAddress, PluginHelpers.Config.TerminalPort, PluginContext.Operations.GetHostTerminalSettings().Culture, PluginHelpers.CurrentPath, PluginHelpers.Config.TerminalTimeout, PluginHelpers.Config.TerminalDebug);
                 // Throws InvalidOperationException when orderId is null. The row read here is the
                 // one SaveOrUpdateOrder stored at payment time.
-                var order = PluginHelpers.NexiTransactionContext.GetOrder(orderId.Value, transactionId);
-                var tecr = new TECRData()
+                var currentPosData = PluginHelpers.NexiTransactionContext.GetOrder(orderId.Value, transactionId);
+                var ecrData = new TECRData()
                 {
                     TerminalId = PluginHelpers.Config.TerminalId,
                     ECRId = PluginHelpers.Config.TerminalEcrId,
                     Ticket2Ecr = PluginHelpers.Config.TerminalPrinter,
                 };
-                PluginContext.Log.Debug(tecr);
+                PluginContext.Log.Debug(ecrData);
                 PluginContext.Log.Info("ReturnPayment :: ReturnPayment pinpad operation started.");
                 // The void is keyed only by the STAN of the stored transaction, and no amount is
                 // sent, so the sum parameter is used only in the warning text.
-                tecr.STAN = order.STAN;
+                ecrData.STAN = currentPosData.STAN;
                 PluginContext.Log.Info("ReturnPayment ::Parsing TPOSData from DB completed. Operation will be continued as Void");
-                PluginContext.Log.Debug(tecr);
-                r = wp.Void(tecr);
-                PluginContext.Log.Debug(r);
-                PluginContext.Log.Info("ReturnPayment :: ReturnPayment pinpad operation TransactionResult code : " + r.TransactionResult + ".");
+                PluginContext.Log.Debug(ecrData);
+                posData = wrapper.Void(ecrData);
+                PluginContext.Log.Debug(posData);
+                PluginContext.Log.Info("ReturnPayment :: ReturnPayment pinpad operation TransactionResult code : " + posData.TransactionResult + ".");
 
-                if (r.TransactionResult.Equals("00"))
+                if (posData.TransactionResult.Equals("00"))
                 {
                     viewManager.ChangeProgressBarMessage(Resources.Language.PrintCashierAndGuestDocument);
-                    PrintData(r, os, "ReturnPayment");                    
+                    PrintData(posData, os, "ReturnPayment");                    
                     viewManager.ChangeProgressBarMessage(Resources.Language.PrintGuestDocument);
-                    PrintData(r, os, "ReturnPayment");                    
+                    PrintData(posData, os, "ReturnPayment");                    
                     // The stored row is deleted only after a successful void, so a failed void can
                     // be tried again with the same STAN.
                     PluginHelpers.NexiTransactionContext.DeleteOrder(orderId.Value, transactionId);
@@ -375,8 +371,8 @@ namespace Resto.Front.Api.NexiEftPaymentPlugin.PaymentProcessor
                 else
                 {
                     viewManager.ChangeProgressBarMessage(Resources.Language.PrintCashierDocument);
-                    PrintData(r, os, "ReturnPayment");
-                    throw new PaymentActionFailedException(r.KODescription.Trim());
+                    PrintData(posData, os, "ReturnPayment");
+                    throw new PaymentActionFailedException(posData.KODescription.Trim());
                 }
             }
             catch (NexiWrapperException ex)
