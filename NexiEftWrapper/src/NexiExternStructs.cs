@@ -105,15 +105,8 @@ namespace NexiEftWrapper
         /// </summary>
         public static bool DllExist()
         {
-            bool ret = false;
-
-            if (System.IO.File.Exists(System.IO.Path.Combine(
-                System.IO.Path.GetDirectoryName(typeof(NexiExternMethods).Assembly.Location), DllName)))
-            {
-                ret = true;
-            }
-
-            return ret;
+            return System.IO.File.Exists(System.IO.Path.Combine(
+                System.IO.Path.GetDirectoryName(typeof(NexiExternMethods).Assembly.Location), DllName));
         }
     }
 

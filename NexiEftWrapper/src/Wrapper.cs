@@ -95,7 +95,7 @@ namespace NexiEftWrapper
         {
             // The request is a fixed sample document; the method builds no request from caller
             // data.
-            string test = @"<?xml version=""1.0"" encoding=""UTF-8"" ?>
+            string request = @"<?xml version=""1.0"" encoding=""UTF-8"" ?>
 <Ingenico-TECRData>
     <Amount>123</Amount>
     <PaymentType>0</PaymentType>
@@ -108,13 +108,13 @@ namespace NexiEftWrapper
 
  ";
 
-            byte[] ecrData = System.Text.Encoding.UTF8.GetBytes(test);
+            byte[] ecrData = System.Text.Encoding.UTF8.GetBytes(request);
 
             string retString = string.Empty;
             byte[] response = new byte[100000];
             // The length counts UTF-16 characters of the string, which matches the UTF-8 byte
             // count only while the text is ASCII.
-            uint len = (uint)test.Length;
+            uint len = (uint)request.Length;
             uint resLen = 0;
 
             int res = XML_IAE17_PaymentExt(ecrData, len, response, ref resLen);
