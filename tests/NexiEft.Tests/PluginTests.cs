@@ -21,7 +21,8 @@ using Xunit;
 namespace NexiEft.Tests
 {
     /// <summary>
-    /// The plugin's jobs as the host joins it, over the host stand-in and the terminal stand-in.
+    /// The plugin's operations as the host calls them, over the host stand-in and the terminal
+    /// stand-in.
     /// </summary>
     public sealed class PluginTests : IDisposable
     {

@@ -11,8 +11,8 @@ using Xunit;
 namespace NexiEft.Tests
 {
     /// <summary>
-    /// The library's jobs through Wrapper and the terminal stand-in, whose journal lives as long as
-    /// the test process: each test reads only what its own operations changed.
+    /// The library's operations through Wrapper and the terminal stand-in, whose journal lives as
+    /// long as the test process: each test reads only what its own operations changed.
     /// </summary>
     public class WrapperTests
     {
